@@ -18,6 +18,8 @@ namespace CommandDeliver
 			try
 			{
 				StackTrace st = new StackTrace(true);
+				System.Reflection.MethodBase caller = st.GetFrame(1).GetMethod();
+				Trace.WriteLine(string.Format("[{0}.{1}] {2}", caller.DeclaringType.Name, caller.Name, string.Format(strMsg, args)));
 			}
 			catch (Exception) { }
 		}
