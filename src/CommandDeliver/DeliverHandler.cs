@@ -11,8 +11,8 @@ namespace CommandDeliver
 	{
 		#region 成员
 		/// <summary>
-		/// Null when the constructor was given a type other than TELNET or RS232; every public
-		/// member checks for that and then does nothing.
+		/// Null when the constructor was given a type other than TELNET, RS232 or UDP_TELNET;
+		/// every public member checks for that and then does nothing.
 		/// </summary>
 		private Controller		m_ctrlDeliver;
 		private bool			IsForceConnect = false;
@@ -75,7 +75,10 @@ namespace CommandDeliver
 				case CTRL_TYPE.RS232:
 					m_ctrlDeliver = new RS232Ctrl();
 					break;
-				// Unsupported types leave m_ctrlDeliver null.
+				case CTRL_TYPE.UDP_TELNET:
+					m_ctrlDeliver = new UdpCtrl();
+					break;
+				// Unknown types leave m_ctrlDeliver null.
 				default:
 					return;
 			}
