@@ -43,7 +43,7 @@ namespace TcpController
                     // 使用NetworkStream物件的Write方法，將資料寫入伺服器端
                     // 在Write方法中須提供一個buffer參數，來指定要寫入的資料內容
                     // 以及指定位移值與欲寫入的資料長度參數
-                    Byte[] byteMsg = System.Text.Encoding.ASCII.GetBytes(msg + Environment.NewLine);
+                    Byte[] byteMsg = System.Text.Encoding.ASCII.GetBytes(msg + "\r\n");
                     clientStream.Write(byteMsg, 0, byteMsg.Length);
                 }
             }
