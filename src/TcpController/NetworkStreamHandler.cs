@@ -116,7 +116,7 @@ namespace TcpController
         {
             if (string.IsNullOrEmpty(offset))
             {
-                BeginReceiveFile(filename);
+                ReceiveFile(filename);
             }
             else
             {
