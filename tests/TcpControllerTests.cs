@@ -1,0 +1,105 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using CtrlUtility;
+using TcpController;
+using Xunit;
+
+namespace Tests
+{
+	public class TcpControllerTests : IDisposable
+	{
+		private Server m_server = new Server();
+		private Client m_client = new Client();
+		private Messages m_atServer = new Messages();
+		private Messages m_atClient = new Messages();
+
+		public TcpControllerTests()
+		{
+			m_server.ServerReceiveHandler += m_atServer.Add;
+			m_client.MessageReceived += m_atClient.Add;
+		}
+
+		public void Dispose()
+		{
+			m_client.Dispose();
+			m_server.Dispose();
+		}
+
+		/// <summary>
+		/// Connects the client to the server on this host's name as a pattern generator, and
+		/// waits for the server to answer with the role it registered.
+		/// </summary>
+		private void ConnectAsPattern()
+		{
+			int port = Poll.FreeTcpPort();
+			m_server.StartListen(port);
+			Assert.True(m_server.IsListening);
+			m_client.Connect(Dns.GetHostName(), port);
+			m_client.ClientType = ROLE_TYPE.PATTERN;
+			Assert.True(Poll.Until(() => m_atClient.Text.Contains("ClientType = PATTERN")), m_atClient.Text);
+		}
+
+		private static bool SameBytes(string path, byte[] expected)
+		{
+			try
+			{
+				return File.Exists(path) && File.ReadAllBytes(path).SequenceEqual(expected);
+			}
+			catch (IOException)
+			{
+				return false;
+			}
+		}
+
+		[Fact]
+		public void ServerSendsToClientOfRoleAndDropsItOnDispose()
+		{
+			ConnectAsPattern();
+			Assert.Equal(1, m_server.ClientCounts);
+
+			m_server.SendMessage(ROLE_TYPE.MATRIX, "to matrix");
+			m_server.SendMessage(ROLE_TYPE.PATTERN, "to pattern");
+			Assert.True(Poll.Until(() => m_atClient.Text.Contains("to pattern")), m_atClient.Text);
+			Assert.DoesNotContain("to matrix", m_atClient.Text);
+
+			m_client.Send("from pattern");
+			Assert.True(Poll.Until(() => m_atServer.Text.Contains("from pattern")), m_atServer.Text);
+
+			m_client.Dispose();
+			Assert.True(Poll.Until(() => m_server.ClientCounts == 0));
+		}
+
+		[Fact]
+		public void FilesArriveByteForByteBothWays()
+		{
+			string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			m_server.FileDirectory = Directory.CreateDirectory(Path.Combine(root, "server")).FullName;
+			m_client.FileDirectory = Directory.CreateDirectory(Path.Combine(root, "client")).FullName;
+			var random = new Random();
+			byte[] down = new byte[20000];
+			byte[] up = new byte[20000];
+			random.NextBytes(down);
+			random.NextBytes(up);
+			File.WriteAllBytes(Path.Combine(root, "down.jpg"), down);
+			File.WriteAllBytes(Path.Combine(root, "up.jpg"), up);
+			ConnectAsPattern();
+
+			// The file's notice is raised only once the whole file is written.
+			bool? wholeAtNotice = null;
+			m_client.MessageReceived += (sender, msg) =>
+			{
+				if (msg.Contains(CtrlConstants.STR_SEND_FILE))
+					wholeAtNotice = SameBytes(Path.Combine(m_client.FileDirectory, "down.jpg"), down);
+			};
+			m_server.SendFile(ROLE_TYPE.PATTERN, Path.Combine(root, "down.jpg"));
+			Assert.True(Poll.Until(() => wholeAtNotice.HasValue));
+			Assert.True(wholeAtNotice.Value);
+
+			m_client.SendFile(Path.Combine(root, "up.jpg"));
+			Assert.True(Poll.Until(() => SameBytes(Path.Combine(m_server.FileDirectory, "up.jpg"), up)));
+			Directory.Delete(root, true);
+		}
+	}
+}
