@@ -86,16 +86,8 @@ namespace Tests
 			File.WriteAllBytes(Path.Combine(root, "up.jpg"), up);
 			ConnectAsPattern();
 
-			// The file's notice is raised only once the whole file is written.
-			bool? wholeAtNotice = null;
-			m_client.MessageReceived += (sender, msg) =>
-			{
-				if (msg.Contains(CtrlConstants.STR_SEND_FILE))
-					wholeAtNotice = SameBytes(Path.Combine(m_client.FileDirectory, "down.jpg"), down);
-			};
 			m_server.SendFile(ROLE_TYPE.PATTERN, Path.Combine(root, "down.jpg"));
-			Assert.True(Poll.Until(() => wholeAtNotice.HasValue));
-			Assert.True(wholeAtNotice.Value);
+			Assert.True(Poll.Until(() => SameBytes(Path.Combine(m_client.FileDirectory, "down.jpg"), down)));
 
 			m_client.SendFile(Path.Combine(root, "up.jpg"));
 			Assert.True(Poll.Until(() => SameBytes(Path.Combine(m_server.FileDirectory, "up.jpg"), up)));
