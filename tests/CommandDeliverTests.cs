@@ -40,7 +40,7 @@ namespace Tests
 					var reader = new StreamReader(peer.GetStream());
 					var writer = new StreamWriter(peer.GetStream()) { AutoFlush = true };
 					string line;
-					while ((line = reader.ReadLine()) != null)
+					while ((line = reader.ReadLine()) != null && line != "bye")
 						writer.Write("reply to " + line + "\r\n");
 				}
 			}) { IsBackground = true };
@@ -60,6 +60,12 @@ namespace Tests
 				string text = log.Text;
 				int first = text.IndexOf("[127.0.0.1]: reply to first");
 				Assert.True(0 <= first && first < text.IndexOf("reply to second"), text);
+
+				// The instrument drops the connection: the writes that follow fail.
+				handler.Send("bye");
+				handler.Send("lost");
+				handler.Send("lost again");
+				Assert.True(Poll.Until(() => !handler.IsConnected), log.Text);
 			}
 			finally
 			{

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using CtrlUtility;
 using TcpController;
 using Xunit;
@@ -87,11 +90,42 @@ namespace Tests
 			ConnectAsPattern();
 
 			m_server.SendFile(ROLE_TYPE.PATTERN, Path.Combine(root, "down.jpg"));
+			m_server.SendMessage(ROLE_TYPE.PATTERN, "after the file");
 			Assert.True(Poll.Until(() => SameBytes(Path.Combine(m_client.FileDirectory, "down.jpg"), down)));
+			Assert.True(Poll.Until(() => m_atClient.Text.Contains("after the file")), m_atClient.Text);
 
 			m_client.SendFile(Path.Combine(root, "up.jpg"));
 			Assert.True(Poll.Until(() => SameBytes(Path.Combine(m_server.FileDirectory, "up.jpg"), up)));
 			Directory.Delete(root, true);
+		}
+	
+		[Fact]
+		public void FileReadWithItsCommandArrivesWhole()
+		{
+			var peer = new TcpListener(IPAddress.Loopback, 0);
+			peer.Start();
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+			m_client.FileDirectory = dir;
+			m_client.Connect("localhost", ((IPEndPoint)peer.LocalEndpoint).Port);
+			byte[] file = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+			using (TcpClient server = peer.AcceptTcpClient())
+			{
+				NetworkStream stream = server.GetStream();
+				// The command's read holds the whole file, then only 3 bytes of the length.
+				foreach (int split in new[] { 8 + file.Length, 3 })
+				{
+					byte[] command = Encoding.ASCII.GetBytes("[server]: SendFile = sent" + split + ".jpg\r\n");
+					byte[] data = command.Concat(BitConverter.GetBytes((long)file.Length)).Concat(file)
+						.Concat(Encoding.ASCII.GetBytes("[server]: After = " + split + "\r\n")).ToArray();
+					stream.Write(data, 0, command.Length + split);
+					Thread.Sleep(200);
+					stream.Write(data, command.Length + split, data.Length - command.Length - split);
+					Assert.True(Poll.Until(() => SameBytes(Path.Combine(dir, "sent" + split + ".jpg"), file)));
+					Assert.True(Poll.Until(() => m_atClient.Text.Contains("After = " + split)), m_atClient.Text);
+				}
+			}
+			peer.Stop();
+			Directory.Delete(dir, true);
 		}
 	}
 }

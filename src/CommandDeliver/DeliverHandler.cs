@@ -126,6 +126,8 @@ namespace CommandDeliver
 					m_ctrlDeliver.Connect(str, integer);
 				}
 			}
+			// Only the notices of this connect are suppressed.
+			IsForceConnect = false;
 		}
 
 		/// <summary>

@@ -181,7 +181,7 @@ namespace CommandDeliver
 						{
 							// Kept so Retry can resend it if no reply arrives.
 							m_strBackupCommand = cmd;
-							serialPort.WriteLine(cmd + Environment.NewLine);
+							serialPort.Write(cmd + Environment.NewLine);
 						}
 						else
 						{
@@ -196,6 +196,10 @@ namespace CommandDeliver
 			catch (Exception ex)
 			{
 				PrintLog.Log("[CommandDeliver] Exception = {0}", ex.Message);
+				// The write failed while still in use: release the connection on another thread,
+				// as Release joins this one, so the state and the disconnect notice follow.
+				if (m_isSending)
+					new Thread(Disconnect).Start();
 			}
 		}
 		#endregion Function

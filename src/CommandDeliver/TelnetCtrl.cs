@@ -99,6 +99,10 @@ namespace CommandDeliver
 			catch (Exception ex)
 			{
 				PrintLog.Log("[CommandDeliver] Exception = {0}", ex.Message);
+				// The connection failed while still in use: release it on another thread, as
+				// Release joins this one, so the state and the disconnect notice follow.
+				if (m_isReceiving)
+					new Thread(Disconnect).Start();
 			}
 		}
 
@@ -140,6 +144,10 @@ namespace CommandDeliver
 			catch (Exception ex)
 			{
 				PrintLog.Log("[CommandDeliver] Exception = {0}", ex.Message);
+				// The write failed while still in use: release the connection on another thread,
+				// as Release joins this one, so the state and the disconnect notice follow.
+				if (m_isSending)
+					new Thread(Disconnect).Start();
 			}
 		}
 		#endregion Function

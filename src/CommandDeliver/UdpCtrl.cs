@@ -103,6 +103,10 @@ namespace CommandDeliver
 			catch (Exception ex)
 			{
 				PrintLog.Log("[CommandDeliver] Exception = {0}", ex.Message);
+				// Receiving failed while still in use: release on another thread, as Release
+				// joins this one, so the state and the disconnect notice follow.
+				if (m_isReceiving)
+					new Thread(Disconnect).Start();
 			}
 		}
 
@@ -157,6 +161,9 @@ namespace CommandDeliver
 		{
 			try
 			{
+				// Closes a previous socket and its threads, as the other controllers do.
+				Disconnect();
+
 				// A host name rather than an IP literal throws here and ends in Disconnect.
 				IPAddress address = IPAddress.Parse(strHostIP);
                 PrintLog.Log("HostIP = {0}", address);
@@ -209,6 +216,10 @@ namespace CommandDeliver
 			catch (Exception ex)
 			{
 				PrintLog.Log("[CommandDeliver] Exception = {0}", ex.Message);
+				// Receiving failed while still in use: release on another thread, as Release
+				// joins this one, so the state and the disconnect notice follow.
+				if (m_isReceiving)
+					new Thread(Disconnect).Start();
 			}
 		}
 
@@ -286,6 +297,10 @@ namespace CommandDeliver
 			catch (Exception ex)
 			{
 				PrintLog.Log("[CommandDeliver] Exception = {0}", ex.Message);
+				// Receiving failed while still in use: release on another thread, as Release
+				// joins this one, so the state and the disconnect notice follow.
+				if (m_isReceiving)
+					new Thread(Disconnect).Start();
 			}
 		}
 

@@ -48,10 +48,18 @@ namespace TcpController
         {
             get
             {
-                if (m_tcpClient != null && 
-                    m_tcpClient.Client != null && m_tcpClient.Client.RemoteEndPoint != null)
+                try
                 {
-                    return m_tcpClient.Client.RemoteEndPoint.ToString();
+                    if (m_tcpClient != null && 
+                        m_tcpClient.Client != null && m_tcpClient.Client.RemoteEndPoint != null)
+                    {
+                        return m_tcpClient.Client.RemoteEndPoint.ToString();
+                    }
+                }
+                catch (SocketException e)
+                {
+                    // 連線已被重置時, 遠端位址無法再取得
+                    PrintLog.Log("Exception = {0}", e.Message);
                 }
                 
                 return "Unknown";
@@ -297,7 +305,7 @@ namespace TcpController
                 int nIndex  = msg.IndexOf(CtrlConstants.STR_SEND_FILE);
                 int nJPGEnd = msg.IndexOf(".jpg");
                 msg = msg.Substring(nIndex, (nJPGEnd + 4) - nIndex);
-                int nDot = msg.LastIndexOf('\\');
+                int nDot = Math.Max(msg.LastIndexOf('\\'), msg.IndexOf('='));   // 路徑或只有檔名
                 string strName = System.IO.Path.GetFileName(msg.Substring(nDot + 1).Trim());
 
                 // 資料回寫 (只寫入目的路徑之內)
@@ -315,7 +323,7 @@ namespace TcpController
 
                 strFilename = strPath;
                 if (System.IO.File.Exists(strFilename))
-                    System.IO.File.Decrypt(strFilename);
+                    System.IO.File.Delete(strFilename);
             }
             catch (Exception e)
             {

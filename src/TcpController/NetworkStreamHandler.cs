@@ -72,8 +72,8 @@ namespace TcpController
                 {                    
                     while (nTotalLen < nFileLen)
                     {
-                        // Receive 端資料
-                        nRecvLen = this.clientStream.Read(buffer, 0, buffer.Length);
+                        // Receive 端資料 (只讀到檔案結尾, 之後的訊息留給 Receive)
+                        nRecvLen = this.clientStream.Read(buffer, 0, (int)Math.Min(buffer.Length, nFileLen - nTotalLen));
                         if (nRecvLen <= 0)
                             break;
                         fileIO.Write(buffer, 0, nRecvLen);
@@ -100,7 +100,8 @@ namespace TcpController
                     {
                         byte[] locMsg = new byte[sizeReceiveBuffer];
                         int    recvLen = this.clientStream.Read(locMsg, 0, sizeReceiveBuffer);
-                        msg += System.Text.Encoding.ASCII.GetString(locMsg, 0, recvLen);
+                        // 每個 byte 對應同值字元, 檔案資料可原樣取回
+                        msg += System.Text.Encoding.GetEncoding(UdpCtrl.ANSI_CODEPAGE).GetString(locMsg, 0, recvLen);
                     }
                 }
             }
@@ -125,29 +126,31 @@ namespace TcpController
         }
 
         /// <summary>
-        /// Async 接受資料 (採用 Offset)
+        /// 接受資料 (採用 Offset), 其餘資料同步接收完才返回
         /// </summary>
         /// <param name="filename">filename</param>
         /// <param name="offset">Offset</param>
         public void BeginReceiveFile(string filename, string offset)
         {
-            byte[] info   = new byte[this.sizeReceiveBuffer];
-            byte[] locBuf = System.Text.Encoding.ASCII.GetBytes(offset);
+            byte[] locBuf = System.Text.Encoding.GetEncoding(UdpCtrl.ANSI_CODEPAGE).GetBytes(offset);
             byte[] length = new byte[8];
-            Array.Copy(locBuf, length, 8);
-            Array.Copy(locBuf, 8, locBuf, 0, locBuf.Length - 8);
-            Array.Resize(ref locBuf, locBuf.Length - 8);
+            int nLenInOffset = Math.Min(locBuf.Length, length.Length);
+            Array.Copy(locBuf, length, nLenInOffset);
+            Array.Copy(locBuf, nLenInOffset, locBuf, 0, locBuf.Length - nLenInOffset);
+            Array.Resize(ref locBuf, locBuf.Length - nLenInOffset);
+            // Offset 不足 8 bytes 時, 檔案長度其餘部分由資料流接收
+            if (nLenInOffset < length.Length)
+                this.clientStream.Read(length, nLenInOffset, length.Length - nLenInOffset);
 
             var fileInfo = new FileTransInfo()
             {
                 strFileName = filename,
                 nFileLen    = length,
                 strOffset   = locBuf,
-                byteBuffer  = info
             };
 
-            // Step1. 先接收 byteBuffer
-            this.clientStream.BeginRead(info, 0, info.Length, ReceiveFileCallback, fileInfo);
+            // Step1. 與訊息接收同一執行緒, 接收其餘檔案資料
+            ReceiveFile(fileInfo);
         }
         /// <summary>
         /// Async 接受資料
@@ -168,7 +171,15 @@ namespace TcpController
         public void ReceiveFileCallback(IAsyncResult iar)
         {
             // Step2. 再接收 JPG
-            int nReadLen = this.clientStream.EndRead(iar);
+            int nReadLen = 0;
+            try
+            {
+                nReadLen = this.clientStream.EndRead(iar);
+            }
+            catch (Exception e)
+            {
+                PrintLog.Log("Exception = {0}", e.Message);
+            }
             if (nReadLen > 0)
             {
                 FileTransInfo fileInfo = (FileTransInfo)iar.AsyncState;
@@ -210,8 +221,8 @@ namespace TcpController
 
                     while (nTotalLen < nFileLen)
                     {
-                        // Receive 端資料
-                        nRecvLen = this.clientStream.Read(buffer, 0, buffer.Length);
+                        // Receive 端資料 (只讀到檔案結尾, 之後的訊息留給 Receive)
+                        nRecvLen = this.clientStream.Read(buffer, 0, (int)Math.Min(buffer.Length, nFileLen - nTotalLen));
                         if (nRecvLen <= 0)
                             break;
                         fileIO.Write(buffer, 0, nRecvLen);
@@ -226,7 +237,7 @@ namespace TcpController
         }
 
         /// <summary>
-        /// Async 檔案傳輸
+        /// 檔案傳輸, 傳送完成才返回, 之後的訊息不會插入檔案資料中
         /// </summary>
         /// <param name="filename">檔案路徑名稱</param>
         public void BeginSendFile(string filename)
@@ -246,13 +257,21 @@ namespace TcpController
             };
 
             // Step1. 先傳送檔案長度
-            this.clientStream.BeginWrite(byteSendLen, 0, byteSendLen.Length, SendFileCallback, fileInfo);
+            SendFileCallback(this.clientStream.BeginWrite(byteSendLen, 0, byteSendLen.Length, null, fileInfo));
         }
 
         private void SendFileCallback(IAsyncResult iar)
         {
             // Step2. 再傳送實際檔案
-            clientStream.EndWrite(iar);
+            try
+            {
+                clientStream.EndWrite(iar);
+            }
+            catch (Exception e)
+            {
+                PrintLog.Log("Exception = {0}", e.Message);
+                return;
+            }
             FileTransInfo fileInfo = (FileTransInfo)iar.AsyncState;
             SendFile(fileInfo);
         }

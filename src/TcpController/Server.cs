@@ -59,9 +59,12 @@ namespace TcpController
             set
             {
                 m_strFileDirectory = value;
-                foreach (var client in m_listClients)
+                lock (m_listClients)
                 {
-                    client.FileDirectory = value;
+                    foreach (var client in m_listClients)
+                    {
+                        client.FileDirectory = value;
+                    }
                 }
             }
         }
@@ -217,6 +220,9 @@ namespace TcpController
         {
             try
             {
+                // keep accepting, even when this connection fails
+                m_tcpListener.BeginAcceptTcpClient(AcceptCallback, null);
+
                 TcpClient tcpClient = m_tcpListener.EndAcceptTcpClient(iar);
                 if (tcpClient.Connected)
                 {
@@ -226,9 +232,6 @@ namespace TcpController
                     client.MessageReceived += ClientReceiveHandler;
                     client.Connect(tcpClient);
                 }
-
-                // keep accepting
-                m_tcpListener.BeginAcceptTcpClient(AcceptCallback, null);
             }
             catch (Exception e)
             {
@@ -238,15 +241,22 @@ namespace TcpController
 
         private void ClientConnect(Client child)
         {
-            m_listClients.Add(child);
+            lock (m_listClients)
+            {
+                m_listClients.Add(child);
+            }
 
             PostConnection(true);
         }
 
         private void ClientDisconnect(Client child)
         {
-            Client client = m_listClients.Find
-                (item => item.ClientIP.Equals(child.ClientIP, StringComparison.OrdinalIgnoreCase));
+            Client client;
+            lock (m_listClients)
+            {
+                client = m_listClients.Find
+                    (item => item.ClientIP.Equals(child.ClientIP, StringComparison.OrdinalIgnoreCase));
+            }
             if (client == null)
                 return;
 
@@ -255,15 +265,22 @@ namespace TcpController
             client.MessageReceived -= ClientReceiveHandler;
 
             // 刪除資訊
-            m_listClients.Remove(client);
+            lock (m_listClients)
+            {
+                m_listClients.Remove(client);
+            }
 
             PostConnection(false);
         }
 
         private void SetClientType(Client child, ROLE_TYPE type)
         {
-            Client client = m_listClients.Find
-                (item => item.ClientIP.Equals(child.ClientIP, StringComparison.OrdinalIgnoreCase));
+            Client client;
+            lock (m_listClients)
+            {
+                client = m_listClients.Find
+                    (item => item.ClientIP.Equals(child.ClientIP, StringComparison.OrdinalIgnoreCase));
+            }
             if (client == null)
                 return;
 
@@ -302,41 +319,53 @@ namespace TcpController
 
         public void SendMessage(string msg)
         {
-            foreach (var client in m_listClients)
+            lock (m_listClients)
             {
-                if (client.IsConnected)
+                foreach (var client in m_listClients)
                 {
-                    client.Send(msg);
+                    if (client.IsConnected)
+                    {
+                        client.Send(msg);
+                    }
                 }
             }
         }
         public void SendMessage(ROLE_TYPE type, string msg)
         {
-            foreach (var client in m_listClients)
+            lock (m_listClients)
             {
-                if (client.IsConnected && type == client.ClientType)
+                foreach (var client in m_listClients)
                 {
-                    client.Send(msg);
+                    if (client.IsConnected && type == client.ClientType)
+                    {
+                        client.Send(msg);
+                    }
                 }
             }
         }
         public void SendFile(string path)
         {
-            foreach (var client in m_listClients)
+            lock (m_listClients)
             {
-                if (client.IsConnected)
+                foreach (var client in m_listClients)
                 {
-                    client.SendFile(path);
+                    if (client.IsConnected)
+                    {
+                        client.SendFile(path);
+                    }
                 }
             }
         }
         public void SendFile(ROLE_TYPE type, string path)
         {
-            foreach (var client in m_listClients)
+            lock (m_listClients)
             {
-                if (client.IsConnected && type == client.ClientType)
+                foreach (var client in m_listClients)
                 {
-                    client.SendFile(path);
+                    if (client.IsConnected && type == client.ClientType)
+                    {
+                        client.SendFile(path);
+                    }
                 }
             }
         }
