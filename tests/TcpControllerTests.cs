@@ -98,7 +98,7 @@ namespace Tests
 			Assert.True(Poll.Until(() => SameBytes(Path.Combine(m_server.FileDirectory, "up.jpg"), up)));
 			Directory.Delete(root, true);
 		}
-	
+
 		[Fact]
 		public void FileReadWithItsCommandArrivesWhole()
 		{
