@@ -13,8 +13,7 @@ namespace CommandDeliver
         /// <returns>description of enum</returns>
 		public static string GetEnumDescription(object e)
 		{
-			FieldInfo[] fieldInfos = (e.GetType()).GetFields();
-			Type type = e.GetType();
+			FieldInfo[] fieldInfos = e.GetType().GetFields();
 			foreach (FieldInfo fieldInfo in fieldInfos)
 			{
 				// Matches the field named by the value; combined flag values such as "A, B" match

@@ -73,7 +73,7 @@ namespace TcpController
                     while (nTotalLen < nFileLen)
                     {
                         // Receive 端資料 (只讀到檔案結尾, 之後的訊息留給 Receive)
-                        nRecvLen = this.clientStream.Read(buffer, 0, (int)Math.Min(buffer.Length, nFileLen - nTotalLen));
+                        nRecvLen = this.clientStream.Read(buffer, 0, Math.Min(buffer.Length, nFileLen - nTotalLen));
                         if (nRecvLen <= 0)
                             break;
                         fileIO.Write(buffer, 0, nRecvLen);
