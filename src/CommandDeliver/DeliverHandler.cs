@@ -15,7 +15,7 @@ namespace CommandDeliver
 		/// every public member checks for that and then does nothing.
 		/// </summary>
 		private Controller		m_ctrlDeliver;
-		private bool			IsForceConnect = false;
+		private bool			m_isForceConnect = false;
 
 		public event ReceiveMessageHandler MessageReceived;	//接收到数据的响应函数
 
@@ -115,19 +115,19 @@ namespace CommandDeliver
 			// CtrlName is stored even when no connect is attempted, so later messages carry this
 			// prefix.
 			CtrlName = str;
-			IsForceConnect = force;
+			m_isForceConnect = force;
 
 			if (m_ctrlDeliver != null)
 			{
 				// A forced connect reconnects even when already connected; controllers call
 				// Disconnect inside Connect first.
-				if (!IsConnected || IsForceConnect)
+				if (!IsConnected || m_isForceConnect)
 				{
 					m_ctrlDeliver.Connect(str, integer);
 				}
 			}
 			// Only the notices of this connect are suppressed.
-			IsForceConnect = false;
+			m_isForceConnect = false;
 		}
 
 		/// <summary>
@@ -145,7 +145,7 @@ namespace CommandDeliver
 			}
 
 			// Clearing the flag lets the next disconnect notice be reported again.
-			IsForceConnect = false;
+			m_isForceConnect = false;
 		}
 
 		/// <summary>
@@ -188,7 +188,7 @@ namespace CommandDeliver
 			IsConnected = args;
 			// During a forced connect the Disconnect/Connect pair would report both; these notices
 			// are suppressed.
-			if (IsForceConnect) return;
+			if (m_isForceConnect) return;
 			if (MessageReceived != null)
 			{//message event
 				string str = string.Format("[{0}]: {1}\r\n",

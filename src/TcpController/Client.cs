@@ -305,8 +305,8 @@ namespace TcpController
                 int nIndex  = msg.IndexOf(CtrlConstants.STR_SEND_FILE);
                 int nJPGEnd = msg.IndexOf(".jpg");
                 msg = msg.Substring(nIndex, (nJPGEnd + 4) - nIndex);
-                int nDot = Math.Max(msg.LastIndexOf('\\'), msg.IndexOf('='));   // 路徑或只有檔名
-                string strName = System.IO.Path.GetFileName(msg.Substring(nDot + 1).Trim());
+                int nSeparator = Math.Max(msg.LastIndexOf('\\'), msg.IndexOf('='));   // 路徑或只有檔名
+                string strName = System.IO.Path.GetFileName(msg.Substring(nSeparator + 1).Trim());
 
                 // 資料回寫 (只寫入目的路徑之內)
                 string strPath = System.IO.Path.Combine(FileDirectory, strName);
@@ -393,11 +393,11 @@ namespace TcpController
                             Thread.Sleep(20);
 
                             // 剩餘資料 && 檔名
-                            string nMoreData = GetReceiveOffset(msg);
+                            string strMoreData = GetReceiveOffset(msg);
                             string strFilename = GetReceiveFileName(msg);
 
                             // 接收檔案
-                            m_nsHandler.ReceiveFile(strFilename, nMoreData);
+                            m_nsHandler.ReceiveFile(strFilename, strMoreData);
                         }
 
                         ShowMessage(msg);

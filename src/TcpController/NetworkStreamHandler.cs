@@ -145,8 +145,8 @@ namespace TcpController
             var fileInfo = new FileTransInfo()
             {
                 strFileName = filename,
-                nFileLen    = length,
-                strOffset   = locBuf,
+                byteFileLen = length,
+                byteOffset  = locBuf,
             };
 
             // Step1. 與訊息接收同一執行緒, 接收其餘檔案資料
@@ -162,7 +162,7 @@ namespace TcpController
             var fileInfo = new FileTransInfo()
             {
                 strFileName = filename,
-                nFileLen    = length,
+                byteFileLen = length,
             };
 
             // Step1. 先接收檔案長度 
@@ -195,7 +195,7 @@ namespace TcpController
                 string filename = info.strFileName;
 
                 // 取得檔案長度
-                int nFileLen = BitConverter.ToInt32(info.nFileLen, 0);
+                int nFileLen = BitConverter.ToInt32(info.byteFileLen, 0);
                 PrintLog.Log("FileName = {0}", filename);
                 PrintLog.Log("FileLength = {0}", nFileLen);
 
@@ -205,10 +205,10 @@ namespace TcpController
                 int nRecvLen = 0;
                 using (FileStream fileIO = File.Create(filename))
                 {
-                    if (info.strOffset != null)
+                    if (info.byteOffset != null)
                     {
-                        fileIO.Write(info.strOffset, 0, info.strOffset.Length);
-                        nTotalLen = nTotalLen + info.strOffset.Length;
+                        fileIO.Write(info.byteOffset, 0, info.byteOffset.Length);
+                        nTotalLen = nTotalLen + info.byteOffset.Length;
                         PrintLog.Log("fileIO.Write Offset.");
                     }
 
@@ -253,7 +253,7 @@ namespace TcpController
             var fileInfo = new FileTransInfo()
             {
                 strFileName = filename,
-                nFileLen    = byteSendLen,
+                byteFileLen = byteSendLen,
             };
 
             // Step1. 先傳送檔案長度
@@ -305,8 +305,8 @@ namespace TcpController
         public struct FileTransInfo
         {
             public string strFileName;
-            public byte[] nFileLen;
-            public byte[] strOffset;
+            public byte[] byteFileLen;
+            public byte[] byteOffset;
             public byte[] byteBuffer;
         }
 
