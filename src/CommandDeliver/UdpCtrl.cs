@@ -134,8 +134,8 @@ namespace CommandDeliver
 	}
 
 	/// <summary>
-	/// UDPCtrl , 
-	/// UDPCtrl作为父类,对Client提供connect,disconnect,receive,send(override)
+	/// UdpCtrl , 
+	/// UdpCtrl作为父类,对Client提供connect,disconnect,receive,send(override)
 	/// </summary>
 	public class UdpCtrl : Controller
 	{

@@ -149,7 +149,7 @@ namespace TcpController
                 byteOffset  = locBuf,
             };
 
-            // Step1. 與訊息接收同一執行緒, 接收其餘檔案資料
+            // 與訊息接收同一執行緒, 接收其餘檔案資料
             ReceiveFile(fileInfo);
         }
         /// <summary>

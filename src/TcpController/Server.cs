@@ -9,7 +9,7 @@ using System.Linq;
 namespace TcpController
 {
     /// <summary>
-    /// The class of implementing `TcpListsener` class.
+    /// The class of implementing `TcpListener` class.
     /// </summary>
     public class Server
     {
